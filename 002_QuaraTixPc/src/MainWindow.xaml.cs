@@ -82,8 +82,10 @@ namespace QuaraTixPc
             };
 
             // SourceInitialized is the first point where the window has an HWND. Before that,
-            // WindowInteropHelper.Handle is zero and the corner call would return early.
+            // WindowInteropHelper.Handle is zero and the corner call would return early. The size
+            // is still zero then, so the call is repeated once layout has sized the window.
             SourceInitialized += (_, __) => ApplyWindowRoundedCorners();
+            SizeChanged += (_, __) => ApplyWindowRoundedCorners();
             Loaded += MainWindow_Loaded;
             Closing += MainWindow_Closing;
         }
@@ -116,9 +118,8 @@ namespace QuaraTixPc
                     double dpiScaleX = source?.CompositionTarget?.TransformToDevice.M11 ?? 1.0;
                     double dpiScaleY = source?.CompositionTarget?.TransformToDevice.M22 ?? 1.0;
                     
-                    // The region is sized only once, at SourceInitialized. At that point
-                    // ActualWidth and ActualHeight may still be zero, and later resizes do not
-                    // rebuild it.
+                    // At SourceInitialized ActualWidth and ActualHeight may still be zero; each
+                    // SizeChanged rebuilds the region at the window's current size.
                     int width = (int)Math.Round(this.ActualWidth * dpiScaleX);
                     int height = (int)Math.Round(this.ActualHeight * dpiScaleY);
                     int cornerRadius = (int)Math.Round(24.0 * dpiScaleX);
