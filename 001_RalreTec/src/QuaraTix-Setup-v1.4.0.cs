@@ -46,17 +46,15 @@ namespace RalreTec
             // runs a silent uninstall rather than a silent install.
             if (isUninstall)
             {
-                RunUninstall(isSilent);
                 // Shutting down before base.OnStartup means the StartupUri window is never created
                 // in uninstall or silent mode.
-                Shutdown(0);
+                Shutdown(RunUninstall(isSilent) ? 0 : 1);
                 return;
             }
             
             if (isSilent)
             {
-                RunSilentInstall();
-                Shutdown(0);
+                Shutdown(RunSilentInstall() ? 0 : 1);
                 return;
             }
             
@@ -64,10 +62,10 @@ namespace RalreTec
         }
 
         /// <summary>
-        /// Headless install path. Every step's exception is swallowed by the outer catch, so a
-        /// failure part way leaves whatever was already written and exits with code 0.
+        /// Headless install path. Every step's exception is caught by the outer catch, so a
+        /// failure part way leaves whatever was already written and returns false (exit code 1).
         /// </summary>
-        public static void RunSilentInstall()
+        public static bool RunSilentInstall()
         {
             try
             {
@@ -96,12 +94,13 @@ namespace RalreTec
                     if (src != null)
                     {
                         // File.Create truncates any existing QuaraTix.exe, so a reinstall
-                        // overwrites in place. If the resource is missing, no executable is
-                        // written in this mode.
+                        // overwrites in place. If the resource is missing, nothing more is
+                        // written and the install fails.
                         using (var gz = new GZipStream(src, CompressionMode.Decompress))
                         using (var dst = File.Create(exePath))
                             gz.CopyTo(dst);
                     }
+                    else return false;
                 }
                 using (var ico = asm.GetManifestResourceStream("RalreTec.icon.ico"))
                 {
@@ -157,11 +156,12 @@ namespace RalreTec
                         rk.SetValue("NoRepair",              1, RegistryValueKind.DWord);
                     }
                 }
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
-        private static void RunUninstall(bool isSilent)
+        private static bool RunUninstall(bool isSilent)
         {
             if (!isSilent)
             {
@@ -173,7 +173,7 @@ namespace RalreTec
                 
                 // For a YesNo box, anything other than Yes, including closing the dialog, cancels
                 // with nothing changed.
-                if (confirmResult != MessageBoxResult.Yes) return;
+                if (confirmResult != MessageBoxResult.Yes) return true;
             }
             
             try
@@ -238,11 +238,7 @@ namespace RalreTec
                     startupKey?.DeleteValue("QuaraTix", throwOnMissingValue: false);
                 }
 
-                // 6. Remove registry uninstall information
-                Registry.CurrentUser.DeleteSubKeyTree(
-                    @"Software\Microsoft\Windows\CurrentVersion\Uninstall\QuaraTix", throwOnMissingSubKey: false);
-
-                // 7. Remove Shortcuts
+                // 6. Remove Shortcuts
                 string desktopShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "QuaraTix.lnk");
                 string startMenuShortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "QuaraTix.lnk");
                 
@@ -250,11 +246,16 @@ namespace RalreTec
                 if (File.Exists(desktopShortcut)) File.Delete(desktopShortcut);
                 if (File.Exists(startMenuShortcut)) File.Delete(startMenuShortcut);
 
-                // 8. Delete application executable
+                // 7. Delete application executable
                 string installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "QuaraTix");
                 string exePath = Path.Combine(installDir, "QuaraTix.exe");
                 
                 if (File.Exists(exePath)) File.Delete(exePath);
+
+                // 8. Remove registry uninstall information, only once the executable is gone, so
+                // a failed delete leaves the entry in the system list to uninstall again.
+                Registry.CurrentUser.DeleteSubKeyTree(
+                    @"Software\Microsoft\Windows\CurrentVersion\Uninstall\QuaraTix", throwOnMissingSubKey: false);
                 
                 if (!isSilent)
                 {
@@ -264,19 +265,21 @@ namespace RalreTec
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 // Any exception from steps 2 to 8 is shown only in interactive mode; silent mode
-                // ends quietly with exit code 0.
+                // ends quietly with exit code 1.
                 if (!isSilent)
                 {
                     MessageBox.Show(
-                        "Uninstall completed: " + ex.Message,
+                        "Uninstall failed: " + ex.Message,
                         "QuaraTix",
                         MessageBoxButton.OK,
-                        MessageBoxImage.Information);
+                        MessageBoxImage.Warning);
                 }
+                return false;
             }
         }
     }
@@ -384,7 +387,7 @@ namespace RalreTec
 
                     using (var src = asm.GetManifestResourceStream("RalreTec.payload.gz"))
                     {
-                        // Unlike silent mode, a missing payload is an error here. It surfaces in
+                        // As in silent mode, a missing payload is an error. Here it surfaces in
                         // the catch below as the status text with a Retry button.
                         if (src == null) throw new Exception("Embedded payload not found.");
                         using (var gz = new GZipStream(src, CompressionMode.Decompress))
