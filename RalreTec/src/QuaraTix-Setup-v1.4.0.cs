@@ -7,8 +7,6 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using SysShell = System.Diagnostics.Process;
-using SysShellInfo = System.Diagnostics.ProcessStartInfo;
 using Microsoft.Win32;
 using System.IO.Compression;
 
@@ -80,7 +78,7 @@ namespace RalreTec
                 string uninstPath = Path.Combine(installDir, "Uninstall-QuaraTix.exe");
 
                 // 1. Kill running QuaraTix process
-                foreach (var p in SysShell.GetProcessesByName("QuaraTix"))
+                foreach (var p in Process.GetProcessesByName("QuaraTix"))
                 {
                     // The running app is stopped first because File.Create on an executable that
                     // is in use would fail. Each process gets up to 2000 ms to exit, and errors
@@ -179,7 +177,7 @@ namespace RalreTec
             try
             {
                 // 1. Kill running QuaraTix process
-                foreach (var p in SysShell.GetProcessesByName("QuaraTix"))
+                foreach (var p in Process.GetProcessesByName("QuaraTix"))
                 {
                     // The app must be stopped before its files and proxy settings are reset, or it
                     // could hold the executable open or rewrite the settings.
@@ -201,7 +199,7 @@ namespace RalreTec
                 // 3. Reset WinHTTP Proxy
                 try
                 {
-                    var psi = new SysShellInfo
+                    var psi = new ProcessStartInfo
                     {
                         FileName = "netsh.exe",
                         Arguments = "winhttp reset proxy",
@@ -209,7 +207,7 @@ namespace RalreTec
                         UseShellExecute = false,
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
-                    using (var p = SysShell.Start(psi))
+                    using (var p = Process.Start(psi))
                     {
                         // This waits at most 2 s for netsh; Start can return null, hence the null
                         // check.
@@ -337,7 +335,7 @@ namespace RalreTec
                 {
                     // UseShellExecute true starts the exe through the shell as a separate process
                     // that is not tied to the setup.
-                    SysShell.Start(new SysShellInfo { FileName = exePath, UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo { FileName = exePath, UseShellExecute = true });
                 }
                 this.Close();
                 return;
@@ -374,7 +372,7 @@ namespace RalreTec
                 await Task.Run(() =>
                 {
                     // 1. Kill running QuaraTix process
-                    foreach (var p in SysShell.GetProcessesByName("QuaraTix"))
+                    foreach (var p in Process.GetProcessesByName("QuaraTix"))
                     {
                         try { p.Kill(); p.WaitForExit(2000); } catch { }
                     }
