@@ -23,6 +23,8 @@ namespace QuaraTixPc
 
         private const int WM_NCLBUTTONDOWN = 0xA1;
         private const int HT_CAPTION = 0x2;
+        private const int DWMWA_WINDOW_CORNER_PREFERENCE = 33;
+        private const int DWMWCP_ROUND = 2;
         
         [DllImport("dwmapi.dll", CallingConvention = CallingConvention.StdCall)]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int attrValue, int attrSize);
@@ -103,9 +105,8 @@ namespace QuaraTixPc
                 IntPtr hwnd = helper.Handle;
                 if (hwnd == IntPtr.Zero) return;
                 
-                // DWMWA_WINDOW_CORNER_PREFERENCE = 33, DWMWCP_ROUND = 2
-                int preference = 2;
-                int result = DwmSetWindowAttribute(hwnd, 33, ref preference, sizeof(int));
+                int preference = DWMWCP_ROUND;
+                int result = DwmSetWindowAttribute(hwnd, DWMWA_WINDOW_CORNER_PREFERENCE, ref preference, sizeof(int));
                 
                 // Fallback for Windows 10 (if result is non-zero, DWM attribute failed or unsupported)
                 if (result != 0)

@@ -289,6 +289,9 @@ namespace RalreTec
         [System.Runtime.InteropServices.DllImport("dwmapi.dll", PreserveSig = true)]
         private static extern int DwmSetWindowAttribute(IntPtr hwnd, int attr, ref int attrValue, int attrSize);
 
+        private const int DWMWA_WINDOW_CORNER_PREFERENCE = 33;
+        private const int DWMWCP_ROUND = 2;
+
         public SetupWindow()
         {
             InitializeComponent();
@@ -299,10 +302,10 @@ namespace RalreTec
                 try
                 {
                     var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-                    int rounded = 2;
+                    int rounded = DWMWCP_ROUND;
                     // The native handle exists only once SourceInitialized fires, and any failure
                     // here is swallowed so the window still shows with default corners.
-                    SetupWindow.DwmSetWindowAttribute(hwnd, 33, ref rounded, 4);
+                    SetupWindow.DwmSetWindowAttribute(hwnd, DWMWA_WINDOW_CORNER_PREFERENCE, ref rounded, sizeof(int));
                 }
                 catch { }
             };
