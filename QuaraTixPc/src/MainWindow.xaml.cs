@@ -101,8 +101,7 @@ namespace QuaraTixPc
         {
             try
             {
-                var helper = new WindowInteropHelper(this);
-                IntPtr hwnd = helper.Handle;
+                IntPtr hwnd = new WindowInteropHelper(this).Handle;
                 if (hwnd == IntPtr.Zero) return;
                 
                 int preference = DWMWCP_ROUND;
@@ -311,11 +310,11 @@ namespace QuaraTixPc
                 else if (_vpn.IsConnected)
                 {
                     string ipStr = string.IsNullOrEmpty(_vpn.CurrentExitIp) ? "" : " (" + _vpn.CurrentExitIp + ")";
-                    string tt = "QuaraTix — Connected" + ipStr;
+                    string tooltip = "QuaraTix — Connected" + ipStr;
                     // NotifyIcon.Text is limited to 63 characters and throws if set longer. For
                     // example, "QuaraTix — Connected (" plus a long IPv6 address plus ")" can
                     // pass that limit, so it is cut at 63.
-                    _trayIcon.Text = tt.Length > 63 ? tt.Substring(0, 63) : tt;
+                    _trayIcon.Text = tooltip.Length > 63 ? tooltip.Substring(0, 63) : tooltip;
                     if (_trayStatusItem != null) _trayStatusItem.Text = "🟢 Connected · " + _vpn.CurrentExitIp;
                 }
                 else
@@ -383,8 +382,7 @@ namespace QuaraTixPc
 
                 // If the HTML resource is missing, ReadEmbeddedText returns an empty string and
                 // the WebView shows a blank page with no error.
-                string html = ReadEmbeddedText("QuaraTixPc.ui.html");
-                WebView.NavigateToString(html);
+                WebView.NavigateToString(ReadEmbeddedText("QuaraTixPc.ui.html"));
             }
             catch (Exception ex)
             {
@@ -414,16 +412,14 @@ namespace QuaraTixPc
                 {
                     case "get_devices":
                         {
-                            string jsonDevs = await _vpn.GetCodeDevicesJsonAsync();
-                            using var docDevs = JsonDocument.Parse(jsonDevs);
+                            using var docDevs = JsonDocument.Parse(await _vpn.GetCodeDevicesJsonAsync());
                             PostToUi(new { action = "devices_list", data = docDevs.RootElement.Clone() });
                             break;
                         }
                     case "remove_device":
                         {
                             string target = root.TryGetProperty("target", out var t) ? t.GetString() ?? "" : "";
-                            string jsonRes = await _vpn.RemoveCodeDeviceAsync(target);
-                            using var docRes = JsonDocument.Parse(jsonRes);
+                            using var docRes = JsonDocument.Parse(await _vpn.RemoveCodeDeviceAsync(target));
                             UpdateTrayState();
                             PostToUi(new { action = "remove_device_result", data = docRes.RootElement.Clone() });
                             // If the removed device was this PC, its key access may have changed,
@@ -436,26 +432,23 @@ namespace QuaraTixPc
                         }
                     case "refresh_ip":
                         {
-                            string json3 = await _vpn.FetchVisitorIpJsonAsync();
-                            using var doc3 = JsonDocument.Parse(json3);
+                            using var ipDoc = JsonDocument.Parse(await _vpn.FetchVisitorIpJsonAsync());
                             UpdateTrayState();
-                            PostToUi(new { action = "ip", data = doc3.RootElement.Clone() });
+                            PostToUi(new { action = "ip", data = ipDoc.RootElement.Clone() });
                             break;
                         }
                     case "refresh_servers":
                         {
-                            string json4 = await _vpn.FetchServersJsonAsync();
-                            using var doc4 = JsonDocument.Parse(json4);
-                            PostToUi(new { action = "servers", data = doc4.RootElement.Clone() });
+                            using var srvDoc = JsonDocument.Parse(await _vpn.FetchServersJsonAsync());
+                            PostToUi(new { action = "servers", data = srvDoc.RootElement.Clone() });
                             break;
                         }
                     case "connect":
                         {
                             string locId = root.TryGetProperty("locId", out var l) ? l.GetString() ?? "auto" : "auto";
-                            string json5 = await _vpn.ConnectAsync(locId);
-                            using var doc5 = JsonDocument.Parse(json5);
+                            using var connectDoc = JsonDocument.Parse(await _vpn.ConnectAsync(locId));
                             UpdateTrayState();
-                            PostToUi(new { action = "connect_result", data = doc5.RootElement.Clone() });
+                            PostToUi(new { action = "connect_result", data = connectDoc.RootElement.Clone() });
                             if (_vpn.IsConnected)
                             {
                                 ShowTrayNotification("QuaraTix Connected", "Active Exit IP: " + _vpn.CurrentExitIp, System.Windows.Forms.ToolTipIcon.Info);
@@ -464,10 +457,9 @@ namespace QuaraTixPc
                         }
                     case "disconnect":
                         {
-                            string json6 = await _vpn.DisconnectAsync();
-                            using var doc6 = JsonDocument.Parse(json6);
+                            using var disconnectDoc = JsonDocument.Parse(await _vpn.DisconnectAsync());
                             UpdateTrayState();
-                            PostToUi(new { action = "disconnect_result", data = doc6.RootElement.Clone() });
+                            PostToUi(new { action = "disconnect_result", data = disconnectDoc.RootElement.Clone() });
                             break;
                         }
                     case "save_settings":
@@ -486,9 +478,8 @@ namespace QuaraTixPc
                     case "redeem_key":
                         {
                             string code = root.TryGetProperty("code", out var c) ? c.GetString() ?? "" : "";
-                            string json7 = await _vpn.RedeemProKeyAsync(code);
-                            using var doc7 = JsonDocument.Parse(json7);
-                            PostToUi(new { action = "redeem_result", data = doc7.RootElement.Clone() });
+                            using var redeemDoc = JsonDocument.Parse(await _vpn.RedeemProKeyAsync(code));
+                            PostToUi(new { action = "redeem_result", data = redeemDoc.RootElement.Clone() });
                             break;
                         }
                     case "add_custom_proxy":
@@ -501,8 +492,7 @@ namespace QuaraTixPc
                             int port = root.TryGetProperty("port", out var portVal) ? portVal.GetInt32() : 0;
                             string user = root.TryGetProperty("user", out var userVal) ? userVal.GetString() ?? "" : "";
                             string pass = root.TryGetProperty("pass", out var passVal) ? passVal.GetString() ?? "" : "";
-                            string jsonRes = await _vpn.AddCustomProxyAsync(scheme, label, host, port, user, pass);
-                            using var docRes = JsonDocument.Parse(jsonRes);
+                            using var docRes = JsonDocument.Parse(await _vpn.AddCustomProxyAsync(scheme, label, host, port, user, pass));
                             PostToUi(new { action = "custom_proxy_add_result", data = docRes.RootElement.Clone() });
                             if (docRes.RootElement.TryGetProperty("ok", out var okVal) && okVal.GetBoolean())
                             {
@@ -513,8 +503,7 @@ namespace QuaraTixPc
                     case "delete_custom_proxy":
                         {
                             string idStr = root.TryGetProperty("id", out var idVal) ? idVal.GetString() ?? "" : "";
-                            string jsonRes = await _vpn.DeleteCustomProxyAsync(idStr);
-                            using var docRes = JsonDocument.Parse(jsonRes);
+                            using var docRes = JsonDocument.Parse(await _vpn.DeleteCustomProxyAsync(idStr));
                             PostToUi(new { action = "custom_proxy_delete_result", data = docRes.RootElement.Clone() });
                             if (docRes.RootElement.TryGetProperty("ok", out var okVal) && okVal.GetBoolean())
                             {
@@ -545,10 +534,9 @@ namespace QuaraTixPc
                             // listening for connect_result.
                             if (_vpn.Config.AutoConnect && !_vpn.IsConnected)
                             {
-                                string res = await _vpn.ConnectAsync(_vpn.Config.SelectedLocId);
-                                using var jd = JsonDocument.Parse(res);
+                                using var connectDoc = JsonDocument.Parse(await _vpn.ConnectAsync(_vpn.Config.SelectedLocId));
                                 UpdateTrayState();
-                                PostToUi(new { action = "connect_result", data = jd.RootElement.Clone() });
+                                PostToUi(new { action = "connect_result", data = connectDoc.RootElement.Clone() });
                             }
                             break;
                         }
@@ -620,8 +608,7 @@ namespace QuaraTixPc
             {
                 if (WebView?.CoreWebView2 != null)
                 {
-                    string serialized = JsonSerializer.Serialize(payload);
-                    WebView.CoreWebView2.PostWebMessageAsJson(serialized);
+                    WebView.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(payload));
                 }
             }
             catch { }
